@@ -223,3 +223,14 @@ public static class ChampionCatalogService
         return 999;
     }
 }
+
+/// <summary>英雄的一个皮肤：bin、模型、骨骼、贴图路径与音频计数。</summary>
+public sealed record ChampionSkinNode(
+    int SkinIndex,
+    string Label,
+    string BinPath,
+    string? SimpleSkinPath,
+    string? SkeletonPath,
+    IReadOnlyList<string> TexturePaths,
+    int BankUnitCount,
+    int EventCount);

@@ -152,6 +152,7 @@ public sealed class FasterWhisperService : IAsyncDisposable
         string? model = null,
         string? device = null,
         string? initialPrompt = null,
+        IProgress<string>? progress = null,
         CancellationToken ct = default)
     {
         // An empty or blank argument falls back to the stored setting.
@@ -161,6 +162,7 @@ public sealed class FasterWhisperService : IAsyncDisposable
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
+            progress?.Report("正在启动 faster-whisper 工作进程...");
             await EnsureStartedAsync(ct).ConfigureAwait(false);
 
             // The model is only re-initialised when model or device changes, compared ignoring
@@ -168,6 +170,7 @@ public sealed class FasterWhisperService : IAsyncDisposable
             if (!string.Equals(_loadedModel, modelName, StringComparison.OrdinalIgnoreCase) ||
                 !string.Equals(_loadedDevice, dev, StringComparison.OrdinalIgnoreCase))
             {
+                progress?.Report($"正在加载模型 {modelName} ({dev})...");
                 var initResp = await SendCommandAsync(
                     new { cmd = "init", id = Guid.NewGuid().ToString("N"), model = modelName, device = dev, compute_type = "auto" },
                     ct).ConfigureAwait(false);
@@ -177,6 +180,7 @@ public sealed class FasterWhisperService : IAsyncDisposable
                 _loadedDevice = dev;
             }
 
+            progress?.Report($"正在转写 {Path.GetFileName(wavFilePath)}...");
             var id = Guid.NewGuid().ToString("N");
             var resp = await SendCommandAsync(
                 new { cmd = "transcribe", id, file = wavFilePath, language = string.IsNullOrWhiteSpace(language) ? "auto" : language,

@@ -587,3 +587,20 @@ public static class ZstdHelper
     public static bool IsZstdFrame(ReadOnlySpan<byte> bytes) =>
         bytes.Length >= 4 && bytes[0] == 0x28 && bytes[1] == 0xB5 && bytes[2] == 0x2F && bytes[3] == 0xFD;
 }
+
+/// <summary>容器中的一条 WEM 流；Offset 为容器缓冲内的绝对位置。</summary>
+public sealed record WwiseStreamEntry(int Index, uint WemId, int Offset, int Length, int FormatTag, string? Name)
+{
+    public string FileName => Name ?? $"{WemId}.wem";
+
+    public string CodecName => FormatTag switch
+    {
+        0x0001 or 0xFFFE => "PCM",
+        0x0002 => "ADPCM",
+        0xFFFF => "Vorbis",
+        0x3040 or 0x3041 => "Opus",
+        0x0166 => "XMA2",
+        0 => "unknown",
+        _ => $"0x{FormatTag:X4}",
+    };
+}

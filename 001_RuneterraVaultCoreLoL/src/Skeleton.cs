@@ -73,8 +73,8 @@ public static class ModelService
                 System.Array.Empty<float>(),
                 uv,
                 idx,
-                BlendIndices: null,
-                BlendWeights: null));
+                BoneIndices: null,
+                Weights: null));
         }
         return BuildBounds(string.IsNullOrWhiteSpace(obj.Name) ? kind : obj.Name, kind, parts);
     }

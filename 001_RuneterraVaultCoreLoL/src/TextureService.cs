@@ -98,7 +98,7 @@ namespace RuneterraVault.Core.LoL
             using var ms = new MemoryStream(bytes, writable: false);
             // The buffer size is the file length clamped to 32 KiB..8 MiB. For example, a
             // 10,000-byte file gets 32768.
-            using var image = Pfim.Pfimage.FromStream(ms, new Pfim.PfimConfig(Math.Clamp(bytes.Length, 32768, 8 * 1024 * 1024)));
+            using var image = Pfim.Pfim.FromStream(ms, new Pfim.PfimConfig(Math.Clamp(bytes.Length, 32768, 8 * 1024 * 1024)));
 
             int width = image.Width, height = image.Height;
             byte[] rgba = new byte[width * height * 4];

@@ -20,7 +20,7 @@ public sealed class LolVaultModule : IVaultModule
         Version: "1.0.0",
         Tagline: "资源解包与语音转写",
         Description: "读取 Game\\DATA 归档，支持英雄目录、贴图 PNG 还原、3D 骨骼模型 GLB/OBJ 导出、Wwise 事件语音映射与 faster-whisper 智能转写。",
-        Status: VaultModuleStatus.Ready,
+        Status: VaultModuleStatus.Active,
         Glyph: "M12,2L2,7L12,12L22,7L12,2M2,17L12,22L22,17M2,12L12,17L22,12");
 
     public object CreateView(VaultShellContext context)

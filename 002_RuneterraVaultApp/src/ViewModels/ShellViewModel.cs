@@ -127,12 +127,12 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
         var module = item.Module;
         ActiveModule = module;
 
-        // Views are created once per descriptor Id (case-insensitive) and reused, so switching
+        // Views are created once per descriptor Key (case-insensitive) and reused, so switching
         // back keeps a module's view state instead of rebuilding it.
-        if (!_viewCache.TryGetValue(module.Descriptor.Id, out var view))
+        if (!_viewCache.TryGetValue(module.Descriptor.Key, out var view))
         {
             view = module.CreateView(_shellContext);
-            _viewCache[module.Descriptor.Id] = view;
+            _viewCache[module.Descriptor.Key] = view;
         }
 
         ActiveView = view;

@@ -543,7 +543,7 @@ public sealed partial class LolWorkbenchViewModel : ObservableObject, IDisposabl
                         AudioTranscoder.DecodeWemToWav(vgm, pcmBytes, wavCache, _opCts.Token);
                     }, _opCts.Token);
 
-                    var res = await _whisper.TranscribeAsync(wavCache, SelectedWhisperModel, SelectedWhisperDevice, progress, _opCts.Token);
+                    var res = await _whisper.TranscribeAsync(wavCache, model: SelectedWhisperModel, device: SelectedWhisperDevice, progress: progress, ct: _opCts.Token);
                     // This placeholder is the marker that export and cloud sync use to skip lines
                     // with no speech.
                     row.Transcript = string.IsNullOrWhiteSpace(res.Text) ? "(无语音内容)" : res.Text;
@@ -553,7 +553,7 @@ public sealed partial class LolWorkbenchViewModel : ObservableObject, IDisposabl
                 catch (Exception ex)
                 {
                     row.TranscriptStatus = "失败: " + ex.Message;
-                    AppendLog($"转写失败 {row.Model.EventNamesLabel}: {ex.Message}");
+                    AppendLog($"转写失败 {row.Model.EventSummary}: {ex.Message}");
                 }
             }
             _shell.ShowToast("转写处理完毕", $"成功转写 {targets.Count} 条语音");
@@ -572,7 +572,7 @@ public sealed partial class LolWorkbenchViewModel : ObservableObject, IDisposabl
         {
             var vgm = AudioTranscoder.FindVgmstream(_shell.Settings);
             // WEM output needs no vgmstream. Every other format downloads it if it is missing.
-            if (VoiceExportFormat != AudioOutputFormat.Wem && string.IsNullOrEmpty(vgm))
+            if (VoiceExportFormat != AudioOutputFormat.KeepWem && string.IsNullOrEmpty(vgm))
                 vgm = await AudioTranscoder.EnsureVgmstreamAsync(_shell.Settings, new Progress<string>(x => BusyMessage = x), _opCts!.Token);
 
             // The output folder is named from the first row's champion and locale and is shared by
