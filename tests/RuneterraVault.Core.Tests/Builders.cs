@@ -243,7 +243,7 @@ public static class AssetBuilder
         for (int i = 0; i < joints.Length; i++)
         {
             int field = jointsOffset + i * 100 + 96;
-            jointBytes.Add(Bytes.Cat(Bytes.U16(0), Bytes.U16(i), Bytes.U16(i - 1), Bytes.U16(0), Bytes.U32(0), new byte[4 + 88], Bytes.I32(namePos - field)));
+            jointBytes.Add(Bytes.Cat(Bytes.U16(0), Bytes.U16(i), Bytes.U16(i - 1), Bytes.U16(0), Bytes.U32(0), new byte[84], Bytes.I32(namePos - field)));
             namePos += names[i].Length;
         }
         return Bytes.Cat([Bytes.U32(0), Bytes.U32(0x22FD4FC3), Bytes.U32(0), Bytes.U16(0), Bytes.U16(joints.Length), Bytes.U32(2),
