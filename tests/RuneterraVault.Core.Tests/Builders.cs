@@ -18,6 +18,12 @@ public sealed class TempDir : IDisposable
     public void Dispose() => Directory.Delete(Path, true);
 }
 
+/// <summary>Records progress synchronously, unlike Progress&lt;T&gt;.</summary>
+public sealed class SyncProgress(List<string> messages) : IProgress<string>
+{
+    public void Report(string value) => messages.Add(value);
+}
+
 /// <summary>Little-endian byte building.</summary>
 public static class Bytes
 {

@@ -125,10 +125,4 @@ public class ServerTests
         settings.Current.HolosAccessToken = "forged";
         Assert.False(await api.PutPresetAsync("preset_2", "x", new { }));
     }
-
-    /// <summary>Records progress synchronously, unlike Progress&lt;T&gt;.</summary>
-    private sealed class SyncProgress(List<string> messages) : IProgress<string>
-    {
-        public void Report(string value) => messages.Add(value);
-    }
 }

@@ -67,9 +67,4 @@ public class WhisperTests
         Assert.False(ok);
         Assert.Contains("faster_whisper", message);
     }
-
-    private sealed class SyncProgress(List<string> messages) : IProgress<string>
-    {
-        public void Report(string value) => messages.Add(value);
-    }
 }
