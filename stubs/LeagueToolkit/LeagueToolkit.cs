@@ -1,5 +1,5 @@
 // Stand-in for the LeagueToolkit library, which the NuGet registry here does not serve.
-// Only the members RuneterraVault.Core calls, parsing the layouts written down in shared/formats.md.
+// Only the members RuneterraVault.Core calls, parsing the layouts of those files.
 using System.Numerics;
 using System.Text;
 

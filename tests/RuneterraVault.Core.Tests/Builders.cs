@@ -39,7 +39,7 @@ public static class Bytes
     }
 }
 
-/// <summary>WAD v3 archives (shared/formats.md).</summary>
+/// <summary>WAD v3 archives.</summary>
 public static class WadBuilder
 {
     public static byte[] Build(params (ulong Hash, byte[] Data, WadStorageType Type)[] entries)
