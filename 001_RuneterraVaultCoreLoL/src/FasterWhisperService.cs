@@ -232,13 +232,24 @@ public sealed class FasterWhisperService : IAsyncDisposable
         psi.ArgumentList.Add("-u"); // 无缓冲
         psi.ArgumentList.Add(script);
 
+        // The worker being replaced is released; the new one has no model loaded yet, and its
+        // replies are read only once it has said it is ready.
+        if (_proc is not null)
+        {
+            if (!_proc.HasExited) _proc.Kill(true);
+            _proc.Dispose();
+        }
+        _stdout = null;
+        _loadedModel = _loadedDevice = null;
         _proc = Process.Start(psi) ?? throw new InvalidOperationException("启动 faster-whisper 工作进程失败");
         _stdin = _proc.StandardInput;
-        _stdout = _proc.StandardOutput;
+        // The error stream is drained from the start, so a worker that writes much there never
+        // blocks on a full pipe.
+        var stderr = _proc.StandardError.ReadToEndAsync();
 
         // 等待 ready
-        var line = await _stdout.ReadLineAsync(ct).ConfigureAwait(false)
-            ?? throw new InvalidOperationException("faster-whisper 工作进程意外退出: " + await _proc.StandardError.ReadToEndAsync().ConfigureAwait(false));
+        var line = await _proc.StandardOutput.ReadLineAsync(ct).ConfigureAwait(false)
+            ?? throw new InvalidOperationException("faster-whisper 工作进程意外退出: " + await stderr.ConfigureAwait(false));
         using var doc = JsonDocument.Parse(line);
         // The first line must be a JSON object with ready true; otherwise its error field, or the
         // whole line, becomes the exception text.
@@ -247,6 +258,7 @@ public sealed class FasterWhisperService : IAsyncDisposable
             var err = doc.RootElement.TryGetProperty("error", out var e) ? e.GetString() : line;
             throw new InvalidOperationException(err ?? "faster-whisper 未就绪");
         }
+        _stdout = _proc.StandardOutput;
     }
 
     private async Task<WhisperResult> SendCommandAsync(object payload, CancellationToken ct)
@@ -260,9 +272,19 @@ public sealed class FasterWhisperService : IAsyncDisposable
 
         // Exactly one reply line is read for each command; a worker that writes extra lines would
         // shift every later reply.
-        var line = await _stdout.ReadLineAsync(ct).ConfigureAwait(false)
-            ?? throw new EndOfStreamException("faster-whisper 工作进程返回空响应");
-        return JsonSerializer.Deserialize<WhisperResult>(line)
+        string? line;
+        try
+        {
+            line = await _stdout.ReadLineAsync(ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            // The reply of a cancelled command would answer the next one, so the next call starts
+            // a fresh worker.
+            _stdout = null;
+            throw;
+        }
+        return JsonSerializer.Deserialize<WhisperResult>(line ?? throw new EndOfStreamException("faster-whisper 工作进程返回空响应"))
             ?? throw new InvalidDataException("无法解析 faster-whisper 返回 JSON");
     }
 

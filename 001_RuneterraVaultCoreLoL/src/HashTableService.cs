@@ -154,8 +154,9 @@ public sealed class HashTableService
                 resp.EnsureSuccessStatusCode();
                 var tmp = dest + ".part";
                 await using var src = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-                await using var dst = File.Create(tmp);
-                await src.CopyToAsync(dst, ct).ConfigureAwait(false);
+                // The temp file is closed before the move, which an open file would block on Windows.
+                await using (var dst = File.Create(tmp))
+                    await src.CopyToAsync(dst, ct).ConfigureAwait(false);
                 File.Move(tmp, dest, overwrite: true);
                 return;
             }

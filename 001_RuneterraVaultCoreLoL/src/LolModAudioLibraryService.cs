@@ -77,7 +77,7 @@ public sealed class WwiseContainer
             var sectionStart = pos + 8;
             // A negative or overrunning size ends the walk instead of throwing, so entries
             // gathered so far still get returned.
-            if (size < 0 || sectionStart + size > bytes.Length)
+            if (size < 0 || sectionStart + (long)size > bytes.Length)
             {
                 break;
             }
@@ -129,7 +129,7 @@ public sealed class WwiseContainer
             var offset = dataOffset + raw.Offset;
             // Each stream must lie fully inside DATA; if no DATA section was found, dataSize is 0
             // and every entry is dropped.
-            if (raw.Offset < 0 || raw.Length <= 0 || offset + raw.Length > dataOffset + dataSize)
+            if (raw.Offset < 0 || raw.Length <= 0 || (long)dataOffset + raw.Offset + raw.Length > dataOffset + dataSize)
             {
                 continue;
             }
@@ -155,7 +155,7 @@ public sealed class WwiseContainer
             var descriptorPos = BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(12 + index * 4, 4));
             // Each descriptor is offset, length and a UTF-16 name character count, followed by the
             // name; bad descriptors are skipped without stopping the loop.
-            if (descriptorPos < 0 || descriptorPos + 12 > bytes.Length)
+            if (descriptorPos < 0 || descriptorPos + 12L > bytes.Length)
             {
                 continue;
             }
@@ -170,7 +170,7 @@ public sealed class WwiseContainer
                 name = Encoding.Unicode.GetString(bytes, descriptorPos + 12, nameCharCount * 2).TrimEnd('\0');
             }
             // Stream offsets in WPK are absolute in the file, unlike BNK's DATA-relative offsets.
-            if (offset < 0 || length <= 0 || offset + length > bytes.Length)
+            if (offset < 0 || length <= 0 || (long)offset + length > bytes.Length)
             {
                 continue;
             }
@@ -213,7 +213,7 @@ public sealed class WwiseContainer
             {
                 return BinaryPrimitives.ReadUInt16LittleEndian(buf.AsSpan(pos + 8, 2));
             }
-            if (chunkSize < 0)
+            if (chunkSize < 0 || pos + 8L + chunkSize > end)
             {
                 break;
             }
@@ -272,7 +272,7 @@ public static class WwiseHircParser
             var tag = Encoding.ASCII.GetString(bytes, pos, 4);
             var size = BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(pos + 4, 4));
             var sectionStart = pos + 8;
-            if (size < 0 || sectionStart + size > bytes.Length)
+            if (size < 0 || sectionStart + (long)size > bytes.Length)
             {
                 break;
             }

@@ -20,8 +20,8 @@ public static class ModelService
         // A null or empty extension gives "", so detection then falls to the leading magic bytes
         // alone.
         string ext = extension?.TrimStart('.').ToLowerInvariant() ?? "";
-        // An explicit extension wins over the magic check; a static mesh without the "sco"
-        // extension is labelled SCB even if it came from SCO data.
+        // An explicit extension wins over the magic check; only the "sco" extension selects the
+        // text reader, so SCO data under another name is read as binary SCB.
         if (ext is "scb" or "sco" || (bytes.Length >= 8 && bytes.AsSpan(0, 8).SequenceEqual("r3d2Mesh"u8)))
             return DecodeStatic(bytes, ext == "sco" ? "SCO" : "SCB");
         // Skin files are recognised by extension or by their four leading bytes; anything matching
@@ -46,7 +46,9 @@ public static class ModelService
     private static DecodedModel DecodeStatic(byte[] bytes, string kind)
     {
         using var s = new MemoryStream(bytes, writable: false);
-        var obj = LeagueToolkit.IO.StaticObjectFile.StaticObject.ReadSCB(s);
+        var obj = kind == "SCO"
+            ? LeagueToolkit.IO.StaticObjectFile.StaticObject.ReadSCO(s)
+            : LeagueToolkit.IO.StaticObjectFile.StaticObject.ReadSCB(s);
         var parts = new List<ModelMeshPart>(obj.Submeshes.Count);
         foreach (var sm in obj.Submeshes)
         {

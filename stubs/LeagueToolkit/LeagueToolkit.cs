@@ -164,11 +164,60 @@ namespace LeagueToolkit.IO.StaticObjectFile
         public List<uint> Indices { get; } = new();
     }
 
-    /// <summary>SCB static mesh (2.1, 3.2): one submesh per material, a vertex per face corner.</summary>
+    /// <summary>SCB static mesh (2.1, 3.2) or its text form SCO: one submesh per material, a vertex per face corner.</summary>
     public sealed class StaticObject
     {
         public string Name { get; private init; } = "";
         public List<StaticObjectSubmesh> Submeshes { get; } = new();
+        private readonly Dictionary<string, StaticObjectSubmesh> _byMaterial = new();
+
+        private void AddFace(string material, Vector3[] positions, uint[] corners, float[] u, float[] v)
+        {
+            if (!_byMaterial.TryGetValue(material, out var submesh))
+            {
+                submesh = new StaticObjectSubmesh { Name = material };
+                _byMaterial[material] = submesh;
+                Submeshes.Add(submesh);
+            }
+            for (int c = 0; c < 3; c++)
+            {
+                submesh.Indices.Add((uint)submesh.Vertices.Count);
+                submesh.Vertices.Add(new StaticObjectVertex { Position = positions[corners[c]], UV = new Vector2(u[c], v[c]) });
+            }
+        }
+
+        /// <summary>
+        /// SCO lines: "[ObjectBegin]", "Name= …", "CentralPoint= x y z", "Verts= n" then n lines "x y z",
+        /// "Faces= m" then m lines "3 i0 i1 i2 material u0 v0 u1 v1 u2 v2", "[ObjectEnd]"; other keys are skipped.
+        /// </summary>
+        public static StaticObject ReadSCO(Stream stream)
+        {
+            using var reader = new StreamReader(stream, Encoding.ASCII, leaveOpen: true);
+            var lines = new Queue<string>(reader.ReadToEnd().Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries));
+            if (!lines.TryDequeue(out var first) || first != "[ObjectBegin]") throw new InvalidDataException("Not a SCO file");
+            string name = "";
+            var positions = Array.Empty<Vector3>();
+            var faces = new List<string[]>();
+            while (lines.TryDequeue(out var line) && line != "[ObjectEnd]")
+            {
+                string[] keyValue = line.Split('=', 2, StringSplitOptions.TrimEntries);
+                if (keyValue.Length < 2) continue;
+                if (keyValue[0] == "Name") name = keyValue[1];
+                else if (keyValue[0] == "Verts")
+                    positions = Enumerable.Range(0, int.Parse(keyValue[1])).Select(_ => Fields(lines.Dequeue()))
+                        .Select(f => new Vector3(Number(f[0]), Number(f[1]), Number(f[2]))).ToArray();
+                else if (keyValue[0] == "Faces")
+                    faces.AddRange(Enumerable.Range(0, int.Parse(keyValue[1])).Select(_ => Fields(lines.Dequeue())));
+            }
+            var obj = new StaticObject { Name = name };
+            foreach (var f in faces)
+                obj.AddFace(f[4], positions, [uint.Parse(f[1]), uint.Parse(f[2]), uint.Parse(f[3])],
+                    [Number(f[5]), Number(f[7]), Number(f[9])], [Number(f[6]), Number(f[8]), Number(f[10])]);
+            return obj;
+
+            static string[] Fields(string line) => line.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+            static float Number(string text) => float.Parse(text, System.Globalization.CultureInfo.InvariantCulture);
+        }
 
         public static StaticObject ReadSCB(Stream stream)
         {
@@ -187,24 +236,13 @@ namespace LeagueToolkit.IO.StaticObjectFile
             if (vertexType == 1) br.ReadBytes((int)vertexCount * 4);
             br.ReadBytes(3 * 4);
 
-            var byMaterial = new Dictionary<string, StaticObjectSubmesh>();
             for (int f = 0; f < faceCount; f++)
             {
                 uint[] corners = { br.ReadUInt32(), br.ReadUInt32(), br.ReadUInt32() };
                 string material = Encoding.ASCII.GetString(br.ReadBytes(64)).TrimEnd('\0');
                 float[] u = { br.ReadSingle(), br.ReadSingle(), br.ReadSingle() };
                 float[] v = { br.ReadSingle(), br.ReadSingle(), br.ReadSingle() };
-                if (!byMaterial.TryGetValue(material, out var submesh))
-                {
-                    submesh = new StaticObjectSubmesh { Name = material };
-                    byMaterial[material] = submesh;
-                    obj.Submeshes.Add(submesh);
-                }
-                for (int c = 0; c < 3; c++)
-                {
-                    submesh.Indices.Add((uint)submesh.Vertices.Count);
-                    submesh.Vertices.Add(new StaticObjectVertex { Position = positions[corners[c]], UV = new Vector2(u[c], v[c]) });
-                }
+                obj.AddFace(material, positions, corners, u, v);
             }
             return obj;
         }

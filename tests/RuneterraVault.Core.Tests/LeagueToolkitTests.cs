@@ -49,6 +49,14 @@ public class LeagueToolkitTests
         Assert.Equal([0, 1, 2, 3, 4, 5], model.Parts[0].Indices);
         Assert.Equal([1f, 1, 0], model.Parts[1].Positions[3..6]);
         Assert.Equal([1f, 0], model.Parts[1].TexCoords[2..4]);
+
+        var text = ModelService.Decode(Bytes.Ascii(
+            "[ObjectBegin]\nName= crate\nCentralPoint= 0 0 0\nVerts= 3\n0 0 0\n1.5 0 0\n0 1 0\n" +
+            "Faces= 2\n3 0 1 2 wood 0 0 1 0 0.25 1\n3 2 1 0 iron 0 0 1 0 0 1\n[ObjectEnd]\n"), "sco");
+        Assert.Equal(("crate", "SCO"), (text.Name, text.Kind));
+        Assert.Equal(["wood", "iron"], text.Parts.Select(p => p.Name));
+        Assert.Equal([1.5f, 0, 0], text.Parts[1].Positions[3..6]);
+        Assert.Equal([0f, 0, 1, 0, 0.25f, 1], text.Parts[0].TexCoords);
     }
 
     [Fact]

@@ -15,11 +15,11 @@ public class WhisperTests
         return settings;
     }
 
-    private static string Speak(TempDir dir, string text)
+    private static string Speak(TempDir dir, string text, string name = "speech.wav")
     {
-        using var espeak = Process.Start("espeak-ng", ["-w", dir["speech.wav"], text])!;
+        using var espeak = Process.Start("espeak-ng", ["-w", dir[name], text])!;
         espeak.WaitForExit();
-        return dir["speech.wav"];
+        return dir[name];
     }
 
     [Fact]
@@ -53,6 +53,39 @@ public class WhisperTests
         Assert.Equal((true, "faster-whisper 就绪 (cpu/auto)"), await whisper.ProbeAsync());
         var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => whisper.TranscribeAsync(dir["missing.wav"], "en"));
         Assert.Contains("No such file", missing.Message);
+    }
+
+    [Fact]
+    public async Task ANoisyDeadOrCancelledWorkerIsStartedAfreshAndAnswersInStep()
+    {
+        Environment.SetEnvironmentVariable("PYTHONPATH", Stubs);
+        using var dir = new TempDir();
+        // A python that starts slowly and writes more to its error stream than a pipe holds, as a
+        // model download does.
+        File.WriteAllText(dir["python"], $"#!/bin/sh\necho $$ > {dir["pid"]}\nsleep 0.5\nyes downloading | head -c 200000 >&2\nexec /usr/bin/python3 \"$@\"\n");
+        File.SetUnixFileMode(dir["python"], UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var settings = Settings(dir);
+        settings.Current.PythonExecutable = dir["python"];
+        string simple = Speak(dir, "hello world this is a simple test");
+        string fox = Speak(dir, string.Concat(Enumerable.Repeat("the quick brown fox jumps over the lazy dog. ", 8)), "fox.wav");
+        await using var whisper = new FasterWhisperService(settings);
+
+        Assert.Contains("simple", (await whisper.TranscribeAsync(simple, "en").WaitAsync(TimeSpan.FromSeconds(30))).Text);
+
+        // A worker that died is replaced by one that loads the model again; a cancelled start or
+        // transcription leaves no reply behind for the next command.
+        using (var worker = Process.GetProcessById(int.Parse(File.ReadAllText(dir["pid"]))))
+        {
+            worker.Kill();
+            worker.WaitForExit();
+        }
+        using (var starting = new CancellationTokenSource(TimeSpan.FromMilliseconds(200)))
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => whisper.TranscribeAsync(simple, "en", ct: starting.Token));
+        Assert.Contains("simple", (await whisper.TranscribeAsync(simple, "en")).Text);
+
+        using var busy = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => whisper.TranscribeAsync(fox, "en", ct: busy.Token));
+        Assert.Contains("simple", (await whisper.TranscribeAsync(simple, "en")).Text);
     }
 
     [Fact]
