@@ -1075,9 +1075,9 @@ public sealed partial class LolWorkbenchViewModel : ObservableObject, IDisposabl
             if (b < 9 || (b > 13 && b < 32)) controlCount++;
         }
         // Text needs under 5% control bytes. With a full 1024-byte sample, limit / 20 is 51, so up
-        // to 50 are tolerated. Below 20 bytes the threshold is 0, so a single control byte makes
+        // to 50 are tolerated. Below 20 bytes the threshold is 1, so a single control byte makes
         // the data binary.
-        return controlCount < limit / 20;
+        return controlCount < Math.Max(1, limit / 20);
     }
 
     private static string FormatHexDump(byte[] bytes, int maxBytes)
