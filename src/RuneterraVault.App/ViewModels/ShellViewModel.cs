@@ -293,10 +293,8 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
 
     public void Dispose()
     {
-        // Every registered module is cast to IDisposable, so a module that does not implement it
-        // throws here.
         foreach (var module in _registry.Modules)
-            ((IDisposable)module).Dispose();
+            module.Dispose();
 
         _api.Dispose();
     }

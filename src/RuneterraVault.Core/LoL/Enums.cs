@@ -1,6 +1,3 @@
-using System.Buffers.Binary;
-using System.IO.Compression;
-
 namespace RuneterraVault.Core.LoL;
 
 /// <summary>BIN 属性值的类型标记。</summary>

@@ -218,7 +218,6 @@ public static class ModelService
             int offImg = (int)bin.Position;
             bin.Write(pngTextureBytes, 0, pngTextureBytes.Length);
             PadTo4(bin);
-            _ = viewJson.Count;
             viewJson.Add(new { buffer = 0, byteOffset = offImg, byteLength = pngTextureBytes.Length });
             imageIndex = 0; textureIndex = 0; materialIndex = 0;
         }

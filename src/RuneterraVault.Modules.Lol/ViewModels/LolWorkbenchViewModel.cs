@@ -9,9 +9,6 @@ using RuneterraVault.Core.LoL;
 using RuneterraVault.Core.Modular;
 using RuneterraVault.Core.Services;
 using System.Windows;
-using WinMediaColor = System.Windows.Media.Color;
-using WinMediaBrush = System.Windows.Media.Brush;
-using WinMediaSolidColorBrush = System.Windows.Media.SolidColorBrush;
 using WinMediaImageSource = System.Windows.Media.ImageSource;
 using WpfBitmapSource = System.Windows.Media.Imaging.BitmapSource;
 
@@ -288,7 +285,7 @@ public sealed partial class LolWorkbenchViewModel : ObservableObject, IDisposabl
                 DecodedModel? model = null;
                 if (!string.IsNullOrEmpty(skin.SimpleSkinPath) && archive.TryGetBytesByPath(skin.SimpleSkinPath, out var sknBytes))
                 {
-                    model = ModelService.Decode(sknBytes!, "skn");
+                    model = ModelService.Decode(sknBytes, "skn");
                 }
 
                 // 2. 提取主贴图
@@ -299,14 +296,14 @@ public sealed partial class LolWorkbenchViewModel : ObservableObject, IDisposabl
                     ?? skin.TexturePaths.FirstOrDefault();
                 if (!string.IsNullOrEmpty(preferredTex) && archive.TryGetBytesByPath(preferredTex, out var texBytes))
                 {
-                    mainTex = TextureService.Decode(texBytes!, Path.GetExtension(preferredTex));
+                    mainTex = TextureService.Decode(texBytes, Path.GetExtension(preferredTex));
                 }
 
                 // 3. 提取 Bin 语义
                 string binText = "";
                 if (archive.TryGetBytesByPath(skin.BinPath, out var binBytes))
                 {
-                    var doc = PropertyBinDocument.Parse(binBytes!);
+                    var doc = PropertyBinDocument.Parse(binBytes);
                     // The preview renders with 1200, the bin export uses 6000 and the WAD tab
                     // preview uses 2000.
                     binText = doc.ToRitobinText(_names, 1200);
@@ -380,7 +377,7 @@ public sealed partial class LolWorkbenchViewModel : ObservableObject, IDisposabl
                 foreach (var texPath in skin.TexturePaths)
                 {
                     if (!archive.TryGetBytesByPath(texPath, out var texBytes)) continue;
-                    var dec = TextureService.Decode(texBytes!, Path.GetExtension(texPath));
+                    var dec = TextureService.Decode(texBytes, Path.GetExtension(texPath));
                     var pngBytes = PngWriter.EncodeRgbaToPngBytes(dec.Width, dec.Height, dec.Rgba);
                     // Holds the PNG of the first texture whose path lacks "loadscreen", and passes
                     // it to the GLB export. It stays null if every texture is a loadscreen.
@@ -394,7 +391,7 @@ public sealed partial class LolWorkbenchViewModel : ObservableObject, IDisposabl
                 // 2. 导出 GLB 模型
                 if (!string.IsNullOrEmpty(skin.SimpleSkinPath) && archive.TryGetBytesByPath(skin.SimpleSkinPath, out var sknBytes))
                 {
-                    var model = ModelService.Decode(sknBytes!, "skn");
+                    var model = ModelService.Decode(sknBytes, "skn");
                     var glbOut = Path.Combine(skinDir, $"{champ.Alias}_skin{skin.SkinIndex}.glb");
                     ModelService.ExportGlb(model, glbOut, loadscreenBytes);
 
@@ -406,7 +403,7 @@ public sealed partial class LolWorkbenchViewModel : ObservableObject, IDisposabl
                 // 3. 导出 Bin 语义
                 if (archive.TryGetBytesByPath(skin.BinPath, out var binBytes))
                 {
-                    var doc = PropertyBinDocument.Parse(binBytes!);
+                    var doc = PropertyBinDocument.Parse(binBytes);
                     var asText = doc.ToRitobinText(_names, 6000);
                     // Bin text is written with a .py extension.
                     File.WriteAllText(Path.Combine(skinDir, $"skin{skin.SkinIndex}.py"), asText);
@@ -442,7 +439,7 @@ public sealed partial class LolWorkbenchViewModel : ObservableObject, IDisposabl
                     using var archive = ReadOnlyWadArchive.Open(row.Model.SourceWadPath);
                     if (!archive.TryGetBytesByPath(row.Model.ContainerEntryPath, out var containerBytes))
                         throw new FileNotFoundException(row.Model.ContainerEntryPath);
-                    var wp = WwiseContainer.Parse(containerBytes!);
+                    var wp = WwiseContainer.Parse(containerBytes);
                     // First throws if the container has no stream with this id. That exception
                     // lands in the catch below as a toast.
                     var streamEntry = wp.Streams.First(s => s.WemId == row.WemId);
@@ -537,7 +534,7 @@ public sealed partial class LolWorkbenchViewModel : ObservableObject, IDisposabl
                     {
                         using var archive = ReadOnlyWadArchive.Open(row.Model.SourceWadPath);
                         archive.TryGetBytesByPath(row.Model.ContainerEntryPath, out var containerBytes);
-                        var wemParser = WwiseContainer.Parse(containerBytes!);
+                        var wemParser = WwiseContainer.Parse(containerBytes);
                         var streamEntry = wemParser.Streams.First(x => x.WemId == row.WemId);
                         var pcmBytes = wemParser.ExtractStreamBytes(streamEntry);
                         AudioTranscoder.DecodeWemToWav(vgm, pcmBytes, wavCache, _opCts.Token);
@@ -601,7 +598,7 @@ public sealed partial class LolWorkbenchViewModel : ObservableObject, IDisposabl
                     {
                         using var wadArchive = ReadOnlyWadArchive.Open(row.Model.SourceWadPath);
                         wadArchive.TryGetBytesByPath(row.Model.ContainerEntryPath, out var cb);
-                        wp = WwiseContainer.Parse(cb!);
+                        wp = WwiseContainer.Parse(cb);
                         archiveCache[key] = wp;
                     }
 

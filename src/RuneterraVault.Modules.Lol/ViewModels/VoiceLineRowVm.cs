@@ -41,10 +41,7 @@ public sealed partial class VoiceLineRowVm : ObservableObject
 
     public string CodecName => Model.CodecName;
 
-    /// <summary>
-    /// The size is cast to long for the shared byte formatter.
-    /// </summary>
-    public string SizeLabel => WadSummaryItem.FormatBytes((long)Model.SizeBytes);
+    public string SizeLabel => WadSummaryItem.FormatBytes(Model.SizeBytes);
 
     public string AllEventsTooltip => Model.EventSummary;
 }
