@@ -54,7 +54,7 @@ public static class ExtractionEngine
                     extL = Path.GetExtension(entry.Path).TrimStart('.').ToLowerInvariant();
                 }
 
-                // ---- Modifier 2：贴图转 PNG（逐条成功）----
+                // ---- 贴图转 PNG（逐条成功）----
                 if (options.ConvertTexturesToPng && (extL is "tex" or "dds" or "tga"))
                 {
                     var pngPath = Path.ChangeExtension(outFilePath, ".png");
@@ -76,7 +76,7 @@ public static class ExtractionEngine
                     continue;
                 }
 
-                // ---- Modifier 1：.bin 转 ritobin 文本 (.py) ----
+                // ---- .bin 转 ritobin 文本 (.py) ----
                 if (options.ConvertBinToRitobin && extL is "bin")
                 {
                     var pyPath = Path.ChangeExtension(outFilePath, ".py");

@@ -230,12 +230,12 @@ public static class ModelService
             int offPos = (int)bin.Position;
             // glTF requires min and max on POSITION accessors, so they are gathered while writing.
             float[] mn = { float.MaxValue, float.MaxValue, float.MaxValue };
-            float[] mxRow = { float.MinValue, float.MinValue, float.MinValue };
+            float[] mx = { float.MinValue, float.MinValue, float.MinValue };
             for (int i = 0; i < m.VertexCount; i++)
             {
                 float px = m.Positions[i * 3], py = m.Positions[i * 3 + 1], pz = m.Positions[i * 3 + 2];
                 mn[0] = System.Math.Min(mn[0], px); mn[1] = System.Math.Min(mn[1], py); mn[2] = System.Math.Min(mn[2], pz);
-                mxRow[0] = System.Math.Max(mxRow[0], px); mxRow[1] = System.Math.Max(mxRow[1], py); mxRow[2] = System.Math.Max(mxRow[2], pz);
+                mx[0] = System.Math.Max(mx[0], px); mx[1] = System.Math.Max(mx[1], py); mx[2] = System.Math.Max(mx[2], pz);
                 WriteF32(bin, px); WriteF32(bin, py); WriteF32(bin, pz);
             }
             int lenPos = (int)bin.Position - offPos;
@@ -244,7 +244,7 @@ public static class ModelService
             // indices. 5126 is FLOAT and 5125 UNSIGNED_INT.
             viewJson.Add(new { buffer = 0, byteOffset = offPos, byteLength = lenPos, target = 34962 });
             int aPos = accessorsJson.Count;
-            accessorsJson.Add(new { bufferView = vPos, componentType = 5126, count = m.VertexCount, type = "VEC3", min = mn, max = mxRow });
+            accessorsJson.Add(new { bufferView = vPos, componentType = 5126, count = m.VertexCount, type = "VEC3", min = mn, max = mx });
 
             // UVs are written unflipped here, unlike the OBJ path, since glTF uses a top-left
             // texture origin.

@@ -462,8 +462,8 @@ public static class WwiseHircParser
         }
         p += 8;
         p += (version <= 89) ? 2 : 1;
-        var curveCountLocal = ReadU8(data, ref p);
-        p += 5 * curveCountLocal;
+        var curveCount = ReadU8(data, ref p);
+        p += 5 * curveCount;
         var automationCount = ReadU8(data, ref p);
         p += 9 * automationCount;
         var positioningBits = ReadU8(data, ref p);
@@ -495,16 +495,16 @@ public static class WwiseHircParser
         p += 6;
         var final3 = ReadU8(data, ref p);
         p += 3 * final3;
-        var numParamsLocal = ReadU8(data, ref p);
-        for (var i = 0; i < numParamsLocal; i++)
+        var numParams = ReadU8(data, ref p);
+        for (var i = 0; i < numParams; i++)
         {
             p += 5;
             var n = ReadU8(data, ref p);
             p += 8 * n;
         }
-        var numRangesLocal = ReadU16(data, ref p);
+        var numRanges = ReadU16(data, ref p);
         var rangeStepSize = version <= 89 ? 13 : 12;
-        for (var i = 0; i < numRangesLocal; i++)
+        for (var i = 0; i < numRanges; i++)
         {
             p += rangeStepSize;
             var intc = ReadU16(data, ref p);

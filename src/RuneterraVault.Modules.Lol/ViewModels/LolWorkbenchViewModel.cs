@@ -373,7 +373,7 @@ public sealed partial class LolWorkbenchViewModel : ObservableObject, IDisposabl
                 using var archive = ReadOnlyWadArchive.Open(champ.BaseWadPath);
 
                 // 1. 导出贴图 (PNG)
-                byte[]? loadscreenBytes = null;
+                byte[]? mainTexturePng = null;
                 foreach (var texPath in skin.TexturePaths)
                 {
                     if (!archive.TryGetBytesByPath(texPath, out var texBytes)) continue;
@@ -381,8 +381,8 @@ public sealed partial class LolWorkbenchViewModel : ObservableObject, IDisposabl
                     var pngBytes = PngWriter.EncodeRgbaToPngBytes(dec.Width, dec.Height, dec.Rgba);
                     // Holds the PNG of the first texture whose path lacks "loadscreen", and passes
                     // it to the GLB export. It stays null if every texture is a loadscreen.
-                    if (loadscreenBytes == null && !texPath.Contains("loadscreen", StringComparison.OrdinalIgnoreCase))
-                        loadscreenBytes = pngBytes;
+                    if (mainTexturePng == null && !texPath.Contains("loadscreen", StringComparison.OrdinalIgnoreCase))
+                        mainTexturePng = pngBytes;
 
                     var texOut = Path.Combine(skinDir, Path.GetFileNameWithoutExtension(texPath) + ".png");
                     File.WriteAllBytes(texOut, pngBytes);
@@ -393,7 +393,7 @@ public sealed partial class LolWorkbenchViewModel : ObservableObject, IDisposabl
                 {
                     var model = ModelService.Decode(sknBytes, "skn");
                     var glbOut = Path.Combine(skinDir, $"{champ.Alias}_skin{skin.SkinIndex}.glb");
-                    ModelService.ExportGlb(model, glbOut, loadscreenBytes);
+                    ModelService.ExportGlb(model, glbOut, mainTexturePng);
 
                     // 额外兼容 OBJ 导出
                     var objOut = Path.Combine(skinDir, $"{champ.Alias}_skin{skin.SkinIndex}.obj");
@@ -439,13 +439,13 @@ public sealed partial class LolWorkbenchViewModel : ObservableObject, IDisposabl
                     using var archive = ReadOnlyWadArchive.Open(row.Model.SourceWadPath);
                     if (!archive.TryGetBytesByPath(row.Model.ContainerEntryPath, out var containerBytes))
                         throw new FileNotFoundException(row.Model.ContainerEntryPath);
-                    var wp = WwiseContainer.Parse(containerBytes);
+                    var container = WwiseContainer.Parse(containerBytes);
                     // First throws if the container has no stream with this id. That exception
                     // lands in the catch below as a toast.
-                    var streamEntry = wp.Streams.First(s => s.WemId == row.WemId);
-                    var pcmBytes = wp.ExtractStreamBytes(streamEntry);
+                    var streamEntry = container.Streams.First(s => s.WemId == row.WemId);
+                    var wemBytes = container.ExtractStreamBytes(streamEntry);
 
-                    AudioTranscoder.DecodeWemToWav(vgm, pcmBytes, wavCache);
+                    AudioTranscoder.DecodeWemToWav(vgm, wemBytes, wavCache);
                 });
             }
 
@@ -534,10 +534,10 @@ public sealed partial class LolWorkbenchViewModel : ObservableObject, IDisposabl
                     {
                         using var archive = ReadOnlyWadArchive.Open(row.Model.SourceWadPath);
                         archive.TryGetBytesByPath(row.Model.ContainerEntryPath, out var containerBytes);
-                        var wemParser = WwiseContainer.Parse(containerBytes);
-                        var streamEntry = wemParser.Streams.First(x => x.WemId == row.WemId);
-                        var pcmBytes = wemParser.ExtractStreamBytes(streamEntry);
-                        AudioTranscoder.DecodeWemToWav(vgm, pcmBytes, wavCache, _opCts.Token);
+                        var container = WwiseContainer.Parse(containerBytes);
+                        var streamEntry = container.Streams.First(x => x.WemId == row.WemId);
+                        var wemBytes = container.ExtractStreamBytes(streamEntry);
+                        AudioTranscoder.DecodeWemToWav(vgm, wemBytes, wavCache, _opCts.Token);
                     }, _opCts.Token);
 
                     var res = await _whisper.TranscribeAsync(wavCache, model: SelectedWhisperModel, device: SelectedWhisperDevice, progress: progress, ct: _opCts.Token);
@@ -584,7 +584,7 @@ public sealed partial class LolWorkbenchViewModel : ObservableObject, IDisposabl
             {
                 // Each WAD plus container entry pair is parsed once per export. The WAD file
                 // itself is closed right after parsing.
-                var archiveCache = new Dictionary<string, WwiseContainer>(StringComparer.OrdinalIgnoreCase);
+                var containerCache = new Dictionary<string, WwiseContainer>(StringComparer.OrdinalIgnoreCase);
                 foreach (var row in targets)
                 {
                     _opCts!.Token.ThrowIfCancellationRequested();
@@ -594,21 +594,21 @@ public sealed partial class LolWorkbenchViewModel : ObservableObject, IDisposabl
                     ProgressPercent = done * 100.0 / targets.Count;
 
                     var key = row.Model.SourceWadPath + "|" + row.Model.ContainerEntryPath;
-                    if (!archiveCache.TryGetValue(key, out var wp))
+                    if (!containerCache.TryGetValue(key, out var container))
                     {
                         using var wadArchive = ReadOnlyWadArchive.Open(row.Model.SourceWadPath);
-                        wadArchive.TryGetBytesByPath(row.Model.ContainerEntryPath, out var cb);
-                        wp = WwiseContainer.Parse(cb);
-                        archiveCache[key] = wp;
+                        wadArchive.TryGetBytesByPath(row.Model.ContainerEntryPath, out var containerBytes);
+                        container = WwiseContainer.Parse(containerBytes);
+                        containerCache[key] = container;
                     }
 
-                    var streamEntry = wp.Streams.First(s => s.WemId == row.WemId);
-                    var pcmBytes = wp.ExtractStreamBytes(streamEntry);
+                    var streamEntry = container.Streams.First(s => s.WemId == row.WemId);
+                    var wemBytes = container.ExtractStreamBytes(streamEntry);
 
                     // Files are grouped into one subfolder per semantic group under the output
                     // root.
                     var baseName = Path.Combine(Path.Combine(outRoot, WadScanner.SanitizeSegment(row.SemanticGroup)), row.Model.SemanticExportName);
-                    var finalPath = AudioTranscoder.ExportAudioStream(vgm, pcmBytes, baseName, VoiceExportFormat, _opCts.Token);
+                    var finalPath = AudioTranscoder.ExportAudioStream(vgm, wemBytes, baseName, VoiceExportFormat, _opCts.Token);
 
                     // 导出配套字幕文本
                     if (!string.IsNullOrWhiteSpace(row.Transcript) && row.Transcript != "(无语音内容)")
